@@ -394,6 +394,11 @@ namespace BootLoadApp
                     MessageBox.Show("请选择MCU型号");
                     return;
                 }
+                if (!int.TryParse(this.SendIntervalTextBox.Text.Trim(), out _))
+                {
+                    MessageBox.Show("请输入正确的发送间隔");
+                    return;
+                }
                 if (OpenPort())
                 {
                     this.OpenClosePortButton.Content = "关闭";
@@ -601,19 +606,22 @@ namespace BootLoadApp
             listStringFileReadList.Clear();
 
             ResetHexData();
+            IsReadRight = false;
             // Drops the record colons and CR, then splits on LF; every line is read as hex pairs
             // LL AAAA TT DD.. CC.
             listStringFileReadList = Encoding.UTF8.GetString(readFileDataListByte.ToArray()).Replace(":", "").Replace("\r", "").Split('\n').ToList();
             for (int index = 0; index < listStringFileReadList.Count; index++)
             {
                 string stringName = listStringFileReadList[index];
+                // 跳过空行
+                if (string.IsNullOrWhiteSpace(stringName)) continue;
                 // Pairs of characters; an odd-length line leaves a single character as its last
                 // item.
                 listStringHexLine = StringSplitByNum(stringName, 2);
                 // Data is written into listHexData before the record type is checked, so a bad
                 // record's bytes are stored too.
                 HexToBin(listStringHexLine);
-                // Index 3 is the record type; a blank line gives fewer than four items here.
+                // Index 3 is the record type.
                 string stringDataType = listStringHexLine[3];
                 // The end-of-file record stops parsing; without it IsReadRight stays false and no
                 // dump is built.
@@ -690,8 +698,8 @@ namespace BootLoadApp
                 {
                     for (int matchIndex = 0; matchIndex < ReadMatchCount; matchIndex++)
                     {
-                        // Near the top of the 64K range index + matchIndex can go past 65535.
-                        if (listHexData[index + matchIndex].value != 0xff)
+                        // Addresses past 65535 count as blank (0xFF).
+                        if (index + matchIndex < listHexData.Count && listHexData[index + matchIndex].value != 0xff)
                         {
                             isMCUFlashFinish = false;
                             break;
@@ -1736,7 +1744,6 @@ namespace BootLoadApp
         /// <returns></returns>
         private IntPtr DeveiceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            // Any device removal closes the port, even when it is not the one in use.
             if (msg == WM_DEVICECHANGE)
             {
                 switch ((int)wParam)
@@ -1746,6 +1753,8 @@ namespace BootLoadApp
                         Information("发现新串口设备。");
                         break;
                     case DBT_DEVICEREMOVECOMPLETE: //USB已拔出
+                        // 正在使用的串口仍在时不关闭
+                        if (SerialPortB.IsOpen && SerialPort.GetPortNames().Contains(SerialPortB.PortName)) break;
                         LosePort();
                         break;
                     default:
@@ -1790,7 +1799,7 @@ namespace BootLoadApp
 
         private int GetInterval()
         {
-            // Throws on text that is not a number; it is read when the port opens.
+            // The open button has checked that the text is a number.
             return int.Parse(this.SendIntervalTextBox.Text.Trim());
         }
 
@@ -1992,10 +2001,10 @@ namespace BootLoadApp
             // 接到下位机数据的数据处理采用多线程处理，提高UI界面响应速度
             if (receiveBuffer.Count >= THRESH_VALUE)
             {
-                // The shared buffer is passed to the thread, and the thread copies it first; bytes
-                // arriving during the copy can be lost or duplicated.
+                // 交给线程的是副本，并在此标记清空，同一帧不会被再次交出
+                shouldClear = true;
                 Thread thread = new Thread(new ParameterizedThreadStart(ReceivedDataHandler));
-                thread.Start(receiveBuffer);
+                thread.Start(new List<byte>(receiveBuffer));
             }
 
             // 开启超时定时器
@@ -2023,8 +2032,7 @@ namespace BootLoadApp
                 byte receiveCode = 0x00;
                 if (recvBuffer.Count > 1)
                 {
-                    // Reads the shared buffer, not the copy.
-                    receiveCode = receiveBuffer[1];
+                    receiveCode = recvBuffer[1];
                 }
 
                 if (receiveCode == 0xC2 && THRESH_VALUE >= 140)
@@ -2316,8 +2324,10 @@ namespace BootLoadApp
             // Fires only for short buffers; a full frame was already handed off on receive.
             if (receiveBuffer.Count < THRESH_VALUE)
             {
+                // 超时仍不完整的数据在下次接收时丢弃
+                shouldClear = true;
                 Thread thread = new Thread(new ParameterizedThreadStart(ReceivedDataHandler));
-                thread.Start(receiveBuffer);
+                thread.Start(new List<byte>(receiveBuffer));
             }
         }
         #endregion
