@@ -23,7 +23,7 @@ namespace BootLoadApp
 
         private void ConfirmButton_OnClick(object sender, RoutedEventArgs e)
         {
-            // Throws on text that is not a number, like the interval box of the main window.
+            // Throws on text that is not a number.
             this.mainWindow.privateBaudRate = int.Parse(this.PrivateBaudRateTextBox.Text.Trim());
             this.mainWindow.ISND = this.ISNDCheckBox.IsChecked == true;
             this.Close();
