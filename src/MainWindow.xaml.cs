@@ -1245,7 +1245,7 @@ namespace BootLoadApp
         private void ReceiveDataDecodeC1(byte ReceiveData)
         {
             // C1是每隔1ms发一次，给MCU判断波特率
-            if (ReceiveData == 0x06)
+            if (ReceiveData == ReceiveSucceed)
             {
                 StopAutoSendDataTimer();
                 stepNum = 1;
@@ -1255,7 +1255,7 @@ namespace BootLoadApp
                 ElecBootloader.IsEnabled = false;
 
             }
-            else if (ReceiveData == 0x15)
+            else if (ReceiveData == ReceiveFail)
             {
                 Alert("设备连接失败，错误代码：" + ErrorCode.ReceiveAnErrorC1);
             }
@@ -2168,7 +2168,7 @@ namespace BootLoadApp
         /// <param name="message">字符串</param>
         private void Alert(string message)
         {
-            StatusBar.Background = new SolidColorBrush(Color.FromArgb(0xFF, 0xCC, 0x33, 0x66));
+            StatusBar.Background = new SolidColorBrush(ErrorColor);
             StatusInfoTextBlock.Text = message;
         }
 
