@@ -496,7 +496,7 @@ namespace BootLoadApp
 
         private void TestButton_OnClick(object sender, RoutedEventArgs e)
         {
-            bool result = ProgramRichTextBox.Document.Blocks.Count == 0 ? false : true;
+            bool result = ProgramRichTextBox.Document.Blocks.Count != 0;
             this.Message(result.ToString());
         }
 
@@ -602,8 +602,6 @@ namespace BootLoadApp
         {
             List<string> listStringHexLine = new List<string>();
             List<string> listStringFileReadList = new List<string>();
-            listStringHexLine.Clear();
-            listStringFileReadList.Clear();
 
             ResetHexData();
             IsReadRight = false;
@@ -671,10 +669,9 @@ namespace BootLoadApp
         public void GetHexDataValue(StringBuilder stringBuilder)
         {
             int dataAddress = GetDataAddress();
-            bool isMCUFlashFinish = false; //若MCU Flash结束，则有32个（MATCH_COUNT）ff，表示结束 退出循环
+            bool isMCUFlashFinish = false; //若MCU Flash结束，则有32个（ReadMatchCount）ff，表示结束 退出循环
             bool isDataStart = false; //避免刷写数据前就检查到32个ff 跳出循环了
             List<byte> listByteHexData = new List<byte>(); //每128字节装一个数组
-            listByteHexData.Clear();
 
             // The first 3072 bytes (0x0000-0x0BFF) have to be blank (0xFF), otherwise the image is
             // rejected as the wrong layout.
@@ -760,7 +757,6 @@ namespace BootLoadApp
             //获取到的下一个地址
             int addressNext = 0;
             byte byteGetData = 0;
-            listStringHexData.Clear();
 
             //Hex数据的长度，一行数据的个数
             dataLength = Convert.ToInt32("0x" + listStringHexName[0], 16);
@@ -814,7 +810,6 @@ namespace BootLoadApp
             List<List<byte>> tempListList = new List<List<byte>>();
 
             List<byte> listStringHexName = new List<byte>();
-            tempListList.Clear();
 
             int stringLength = listByteName.Count;
             if (stringLength % num == 0)
@@ -913,7 +908,7 @@ namespace BootLoadApp
 
         private bool SendDataC1()
         {
-            ConfigureBaudRate((int)GetSelectedBaudRate());
+            ConfigureBaudRate(GetSelectedBaudRate());
             stepNum = 0;
             // Fixed C1 frame with its checksum already set; it goes out at the UI baud rate, which
             // the device uses to detect the rate.
@@ -973,7 +968,7 @@ namespace BootLoadApp
             int dataPacketMax = (int)e.Argument;
             for (int index = 0; index < dataPacketMax; index++)
             {
-                if (backgroundWorker.CancellationPending == true)
+                if (backgroundWorker.CancellationPending)
                 {
                     e.Cancel = true;
                     return;
@@ -990,7 +985,7 @@ namespace BootLoadApp
                 {
                     do
                     {
-                        if (backgroundWorker.CancellationPending == true)
+                        if (backgroundWorker.CancellationPending)
                         {
                             e.Cancel = true;
                             return;
@@ -1004,7 +999,7 @@ namespace BootLoadApp
                 if (IsReceiveOrderCx[index] == C2State.Error)
                     while (true)
                     {
-                        if (backgroundWorker.CancellationPending == true)
+                        if (backgroundWorker.CancellationPending)
                         {
                             e.Cancel = true;
                             return;
@@ -1452,7 +1447,7 @@ namespace BootLoadApp
             xmlDoc.Load("./MCU_TYPEDATA.xml");//加载同级目录下的MCU_TYPEDATA.xml文件
             foreach (XmlNode node2 in xmlDoc.SelectSingleNode("MCU_TypeSetting").ChildNodes)//遍历节点的子节点
             {
-                XmlNodeList xl = ((XmlElement)node2).ChildNodes;//开始读取每个节点下的子节点
+                XmlNodeList xl = node2.ChildNodes;//开始读取每个节点下的子节点
                 MCUType mCUType = new MCUType();
                 foreach (XmlNode m in xl)
                 {
@@ -1539,7 +1534,7 @@ namespace BootLoadApp
             // The port closes after every run, success or cancel, so a new download needs the port
             // opened again.
             ClosePortNoInfo();
-            if (e.Cancelled == true)
+            if (e.Cancelled)
             {
                 Error("连接断开，串口已关闭！");
                 Alert("连接断开，请检查设备连接后重试！");
@@ -1566,7 +1561,7 @@ namespace BootLoadApp
         {
             // Percent done before packet index is sent, e.g. 3 of 12 -> 25; it reaches 100 only on
             // completion.
-            int percentage = Convert.ToInt32((((double)dataPacketIndex) / ((double)dataPacketMax)) * 100);
+            int percentage = Convert.ToInt32((double)dataPacketIndex / dataPacketMax * 100);
             (sender as BackgroundWorker).ReportProgress(percentage);
         }
 
@@ -1791,7 +1786,7 @@ namespace BootLoadApp
 
             // The open button stays usable while a port is already open, so it can still be
             // closed.
-            this.OpenClosePortButton.IsEnabled = SerialPortB.IsOpen || IsExistPortName ? true : false;
+            this.OpenClosePortButton.IsEnabled = SerialPortB.IsOpen || IsExistPortName;
             return IsExistPortName;
         }
         #endregion
