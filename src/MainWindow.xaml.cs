@@ -262,24 +262,17 @@ namespace BootLoadApp
 
         private void ReadConfig(Configuration config)
         {
-            string portName = config.GetString("com");
             // The port name is set as free text, so a port that no longer exists still shows;
             // FindPortNameExist runs afterwards to check it.
-            PortsComboBox.Text = portName;
-            string baudRate = config.GetString("baudRate");
-            BaudRateComboBox.Text = baudRate;
-            int parity = config.GetInt("parity");
-            ParityComboBox.SelectedIndex = parity;
-            int dataBits = config.GetInt("dataBits");
-            DataBitsComboBox.SelectedIndex = dataBits;
-            int stopBits = config.GetInt("stopBits");
-            StopBitsComboBox.SelectedIndex = stopBits;
+            PortsComboBox.Text = config.GetString("com");
+            BaudRateComboBox.Text = config.GetString("baudRate");
+            ParityComboBox.SelectedIndex = config.GetInt("parity");
+            DataBitsComboBox.SelectedIndex = config.GetInt("dataBits");
+            StopBitsComboBox.SelectedIndex = config.GetInt("stopBits");
             // 数据每包间隔
-            string dataInterval = config.GetString("sendDataInterval");
-            SendIntervalTextBox.Text = dataInterval;
+            SendIntervalTextBox.Text = config.GetString("sendDataInterval");
             //地址值
-            int address = config.GetInt("address");
-            DataAddressComboBox.SelectedIndex = address;
+            DataAddressComboBox.SelectedIndex = config.GetInt("address");
         }
 
         #region 二维数组复制
@@ -568,12 +561,7 @@ namespace BootLoadApp
                             }
 
                             readFileDataListByte = memStream.ToArray().ToList();
-                            fileStream.Dispose();
-                            fileStream.Close();
                         }
-
-                        memStream.Dispose();
-                        memStream.Close();
                     }
                 }
 
@@ -925,11 +913,8 @@ namespace BootLoadApp
             stepNum = 1;
             // A1 and everything after it use privateBaudRate instead of the UI rate.
             ConfigureBaudRate(privateBaudRate);
-            Byte MCU_Class = SelectedMCU.MCU_Class;
-            Byte MCU_SubClass = SelectedMCU.MCU_SubClass;
-            Byte MCU_ThirdClass = SelectedMCU.MCU_ThirdClass;
             // Frame: AA A1, three MCU type bytes, three zeros, then the CRC16 high byte first.
-            List<byte> sendDataAll2Bytes = new List<byte>() { 0xAA, 0xA1, MCU_Class,MCU_SubClass, MCU_ThirdClass, 0x00, 0x00, 0x00 }; //发送A1数据的帧格式
+            List<byte> sendDataAll2Bytes = new List<byte>() { 0xAA, 0xA1, SelectedMCU.MCU_Class, SelectedMCU.MCU_SubClass, SelectedMCU.MCU_ThirdClass, 0x00, 0x00, 0x00 }; //发送A1数据的帧格式
             List<byte> tempListBytes = GetCRC16Result(sendDataAll2Bytes);
             // GetCRC16Result is low byte first, so [1] then [0] puts the CRC in high-low order.
             sendDataAll2Bytes.Add(tempListBytes[1]);
@@ -944,12 +929,8 @@ namespace BootLoadApp
             stepNum = 1;
             ConfigureBaudRate(privateBaudRate);
 
-            Byte MCU_Class = SelectedMCU.MCU_Class;
-            Byte MCU_SubClass = SelectedMCU.MCU_SubClass;
-            Byte MCU_ThirdClass = SelectedMCU.MCU_ThirdClass;
-
             // Same layout as A1 with function byte A0; a success reply starts the packet transfer.
-            List<byte> sendDataAll2Bytes = new List<byte>() { 0xAA, 0xA0,MCU_Class,MCU_SubClass,MCU_ThirdClass, 0x00, 0x00, 0x00 }; //发送A0数据的帧格式
+            List<byte> sendDataAll2Bytes = new List<byte>() { 0xAA, 0xA0, SelectedMCU.MCU_Class, SelectedMCU.MCU_SubClass, SelectedMCU.MCU_ThirdClass, 0x00, 0x00, 0x00 }; //发送A0数据的帧格式
             List<byte> tempListBytes = GetCRC16Result(sendDataAll2Bytes);
             sendDataAll2Bytes.Add(tempListBytes[1]);
             sendDataAll2Bytes.Add(tempListBytes[0]);
@@ -1486,8 +1467,7 @@ namespace BootLoadApp
             {
                 // Index from the combo; with an editable combo, text typed without a match leaves
                 // SelectedMCU as it was.
-                var mcuType = MCUTypeList[index];
-                this.SelectedMCU = mcuType;
+                this.SelectedMCU = MCUTypeList[index];
             }
         }
         // 重写KeyUp事件
@@ -2201,10 +2181,9 @@ namespace BootLoadApp
         /// </summary>
         private void UpdateTimeDate()
         {
-            string dateAndTime = "";
             DateTime dateTime = DateTime.Now;
 
-            dateAndTime = String.Format("{0}年{1}月{2}日 {3}:{4}:{5}", dateTime.Year, dateTime.Month.ToString("00"),
+            string dateAndTime = String.Format("{0}年{1}月{2}日 {3}:{4}:{5}", dateTime.Year, dateTime.Month.ToString("00"),
                 dateTime.Day.ToString("00"), dateTime.Hour.ToString("00"), dateTime.Minute.ToString("00"),
                 dateTime.Second.ToString("00"));
             TimeDateTextBlock.Text = dateAndTime;
