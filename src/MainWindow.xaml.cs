@@ -364,7 +364,7 @@ namespace BootLoadApp
             // the constructor.
             if (PresentationSource.FromVisual(this) is HwndSource source)
             {
-                source.AddHook(DeveiceChanged);
+                source.AddHook(DeviceChanged);
             }
         }
         private void OpenClosePortButton_OnClick(object sender, RoutedEventArgs e)
@@ -735,7 +735,7 @@ namespace BootLoadApp
         }
 
         // 将二级制代码装入一个List
-        private void HexToBin(List<string> listStringHexName)
+        private void HexToBin(List<string> listStringHexLine)
         {
             List<string> listStringHexData = new List<string>();
             //Hex数据的个数
@@ -747,10 +747,10 @@ namespace BootLoadApp
             byte byteGetData = 0;
 
             //Hex数据的长度，一行数据的个数
-            dataLength = Convert.ToInt32("0x" + listStringHexName[0], 16);
+            dataLength = Convert.ToInt32("0x" + listStringHexLine[0], 16);
             //Hex数据开始的地址，低字节地址
-            dataStartAddress = Convert.ToInt32("0x" + listStringHexName[1] + listStringHexName[2], 16);
-            listStringHexData = listStringHexName.GetRange(4, dataLength);
+            dataStartAddress = Convert.ToInt32("0x" + listStringHexLine[1] + listStringHexLine[2], 16);
+            listStringHexData = listStringHexLine.GetRange(4, dataLength);
 
             for (int index = 0; index < listStringHexData.Count; index++)
             {
@@ -797,26 +797,26 @@ namespace BootLoadApp
             // pieces.
             List<List<byte>> tempListList = new List<List<byte>>();
 
-            List<byte> listStringHexName = new List<byte>();
+            List<byte> listBytePart = new List<byte>();
 
-            int stringLength = listByteName.Count;
-            if (stringLength % num == 0)
+            int byteLength = listByteName.Count;
+            if (byteLength % num == 0)
             {
-                for (int index = 0; index < stringLength / num; index++)
+                for (int index = 0; index < byteLength / num; index++)
                 {
-                    listStringHexName = listByteName.GetRange(num * index, num);
-                    tempListList.Add(listStringHexName);
+                    listBytePart = listByteName.GetRange(num * index, num);
+                    tempListList.Add(listBytePart);
                 }
             }
             else
             {
-                int remainNum = stringLength % num;
-                for (int index = 0; index <= stringLength / num; index++)
+                int remainNum = byteLength % num;
+                for (int index = 0; index <= byteLength / num; index++)
                 {
-                    listStringHexName = index != stringLength / num
+                    listBytePart = index != byteLength / num
                         ? listByteName.GetRange(num * index, num)
                         : listByteName.GetRange(num * index, remainNum);
-                    tempListList.Add(listStringHexName);
+                    tempListList.Add(listBytePart);
                 }
             }
 
@@ -1100,7 +1100,7 @@ namespace BootLoadApp
             // position set.
             if (recvBuffer.Count >= 5)
             {
-                byte fuctionCode = recvBuffer[1];
+                byte functionCode = recvBuffer[1];
                 byte receiveData = recvBuffer[2];
                 List<byte> receiveGetCRC = recvBuffer.GetRange(3, 2); //获取校验码数据
                 // The reply checksum is a 16-bit byte sum, high byte first, over every byte before
@@ -1119,11 +1119,11 @@ namespace BootLoadApp
                     bool IsError = false;
                     if (receiveGetCRC.SequenceEqual(GetCRC))
                     {
-                        if (fuctionCode == 0xC1)
+                        if (functionCode == 0xC1)
                         {
                             ReceiveDataDecodeC1(receiveData);
                         }
-                        else if (fuctionCode == 0xA1)
+                        else if (functionCode == 0xA1)
                         {
                             //判断型号
                             List<byte> ReceiveMcuType = recvBuffer.GetRange(3, 3); //获取型号字节数据
@@ -1131,7 +1131,7 @@ namespace BootLoadApp
 
                             ReceiveA1Error(IsError);
                         }
-                        else if (stepNum == 1 && fuctionCode == 0xA0)
+                        else if (stepNum == 1 && functionCode == 0xA0)
                         {
                             //判断型号
                             List<byte> ReceiveMcuType = recvBuffer.GetRange(3, 3); //获取型号字节数据
@@ -1141,40 +1141,40 @@ namespace BootLoadApp
                         }
                         else
                         {
-                            ReceiveDataDecodeOrderCx(fuctionCode, receiveData);
+                            ReceiveDataDecodeOrderCx(functionCode, receiveData);
                         }
                     }
                     else
                     {
                         IsError = true;
-                        if (fuctionCode == 0xC1)
+                        if (functionCode == 0xC1)
                         {
                             this.Message("校验码不正确");
                             this.Alert("校验码不正确错误代码：" + ErrorCode.ReceiveCheckErrorC1);
                         }
-                        else if (fuctionCode == 0xA1)
+                        else if (functionCode == 0xA1)
                         {
                             this.Message("校验码不正确");
                             this.Alert("校验码不正确错误代码：" + ErrorCode.ReceiveCheckErrorA1);
 
                         }
-                        else if (stepNum == 1 && fuctionCode == 0xA0)
+                        else if (stepNum == 1 && functionCode == 0xA0)
                         {
                             this.Message("校验码不正确");
                             this.Alert("校验码不正确错误代码：" + ErrorCode.ReceiveCheckErrorA0);
 
                         }
-                        else if (fuctionCode == 0xC2)
+                        else if (functionCode == 0xC2)
                         {
                             this.Message("校验码不正确");
                             this.Alert("校验码不正确错误代码：" + ErrorCode.ReceiveCheckErrorC2);
                         }
-                        else if (fuctionCode == 0xC3)
+                        else if (functionCode == 0xC3)
                         {
                             this.Message("校验码不正确");
                             this.Alert("校验码不正确错误代码：" + ErrorCode.ReceiveCheckErrorC3);
                         }
-                        else if (fuctionCode == 0xC4)
+                        else if (functionCode == 0xC4)
                         {
                             this.Message("校验码不正确");
                             this.Alert("校验码不正确错误代码：" + ErrorCode.ReceiveCheckErrorC4);
@@ -1421,40 +1421,40 @@ namespace BootLoadApp
         // 读取MCU列表
         private void ReadParseXml()
         {
-            // 1定义一个XmlDocument对象
+            // 定义一个XmlDocument对象
             XmlDocument xmlDoc = new XmlDocument();
             // Relative to the working directory; a missing file throws while the window is being
             // built.
             xmlDoc.Load("./MCU_TYPEDATA.xml");//加载同级目录下的MCU_TYPEDATA.xml文件
-            foreach (XmlNode node2 in xmlDoc.SelectSingleNode("MCU_TypeSetting").ChildNodes)//遍历节点的子节点
+            foreach (XmlNode mcuNode in xmlDoc.SelectSingleNode("MCU_TypeSetting").ChildNodes)//遍历节点的子节点
             {
-                XmlNodeList xl = node2.ChildNodes;//开始读取每个节点下的子节点
-                MCUType mCUType = new MCUType();
-                foreach (XmlNode m in xl)
+                XmlNodeList mcuChildNodes = mcuNode.ChildNodes;//开始读取每个节点下的子节点
+                MCUType mcuType = new MCUType();
+                foreach (XmlNode childNode in mcuChildNodes)
                 {
                     // List order follows the XML, and it has to match the combo item order,
                     // because selection maps by index.
-                    if ("MCU_Class".Equals(m.Name))
+                    if ("MCU_Class".Equals(childNode.Name))
                     {
-                        mCUType.MCU_Class = byte.Parse(m.InnerText);
+                        mcuType.MCU_Class = byte.Parse(childNode.InnerText);
                     }
-                    if ("MCU_SubClass".Equals(m.Name))
+                    if ("MCU_SubClass".Equals(childNode.Name))
                     {
-                        mCUType.MCU_SubClass = byte.Parse(m.InnerText);
+                        mcuType.MCU_SubClass = byte.Parse(childNode.InnerText);
                     }
                     // The chip name becomes a combo item only through this else; a node without a
                     // name adds a type with no combo entry and shifts the index mapping.
-                    if ("MCU_ThirdClass".Equals(m.Name))
+                    if ("MCU_ThirdClass".Equals(childNode.Name))
                     {
-                        mCUType.MCU_ThirdClass = byte.Parse(m.InnerText);
+                        mcuType.MCU_ThirdClass = byte.Parse(childNode.InnerText);
                     }
-                    else if ("MCU_ChipName".Equals(m.Name))
+                    else if ("MCU_ChipName".Equals(childNode.Name))
                     {
-                        this.MCUTypeComboBox.Items.Add(m.InnerText);
-                        mCUType.name = m.InnerText;
+                        this.MCUTypeComboBox.Items.Add(childNode.InnerText);
+                        mcuType.name = childNode.InnerText;
                     }
                 }
-                MCUTypeList.Add(mCUType);
+                MCUTypeList.Add(mcuType);
             }
             // Calls Console.ReadLine in a windowed app.
             Console.ReadLine();
@@ -1717,7 +1717,7 @@ namespace BootLoadApp
         /// <param name="lParam"></param>
         /// <param name="handled"></param>
         /// <returns></returns>
-        private IntPtr DeveiceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private IntPtr DeviceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             if (msg == WM_DEVICECHANGE)
             {
@@ -2250,8 +2250,8 @@ namespace BootLoadApp
 
         private void AutoSendBootTimer_Tick(object sender, EventArgs e)
         {
-            bool isSendC1Success = SendDataA1();
-            if (!isSendC1Success)
+            bool isSendA1Success = SendDataA1();
+            if (!isSendA1Success)
             {
                 StopAutoSendBootTimer();
             }
