@@ -2033,8 +2033,6 @@ namespace BootLoadApp
             }
 
 
-            // 处理数据需要一定时间，标记一下，做完处理再清空
-            shouldClear = true;
             // 重新接收信息
             if (this.Dispatcher != null)
             {
